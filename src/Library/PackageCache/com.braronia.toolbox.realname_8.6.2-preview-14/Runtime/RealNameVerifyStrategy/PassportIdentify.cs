@@ -1,0 +1,19 @@
+using System.Threading.Tasks;
+using BraroNia.Common;
+using BraroNia.Localize;
+using BraroNia.RealName.PlayerData;
+
+namespace BraroNia.RealName.RealNameVerifyStrategy
+{
+    public class PassportIdentify : IdentifyStrategy
+    {
+        public IdentifyType IdentifyType => IdentifyType.Passport;
+        public Task<(bool, string)> Identify(string name, string id)
+        {
+            return Task.Run(() =>
+            {
+                return (true, Singleton<Localization>.Instance.GetNetLocalization("realname/set_real_name_success","设置实名成功"));
+            });
+        }
+    }
+}
