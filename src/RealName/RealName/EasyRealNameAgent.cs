@@ -716,6 +716,15 @@ namespace BraroNia.RealName
                 {
                     CommonUiUtil.HideLoadingWindow(ShowLoadingTransformParent);
                 }
+
+                try
+                {
+                    GetRealNameEvent?.Invoke(result.Item1);
+                }
+                catch (Exception e)
+                {
+                    LogHelper.Instance.LogError($"GetRealNameEvent Get Err:{e}");
+                }
             }
             else if (RealNameConfig.Config.RealNameInfoFrom == Config.RealNameInfoFrom.Channel)
             {
@@ -990,7 +999,7 @@ namespace BraroNia.RealName
 
                     //删除数据
                     PlayerBirthNameData.RemoveOldData();
-                    PlayTimePurchaseData.RemoveOldData(PlayerBirthNameData.AllData.Select(x=>x.Key).ToArray());
+                    PlayTimePurchaseData.RemoveOldData(PlayerBirthNameData.AllData.Select(x=>x.Key).Append(RealNameConfig.Config.IsSavePlayTimePurchaseSingle ? "DefaultPlayTimePurchaseData" : RealNameSundry.AccountId.Item2).ToArray());
                 }
                 catch (Exception e)
                 {

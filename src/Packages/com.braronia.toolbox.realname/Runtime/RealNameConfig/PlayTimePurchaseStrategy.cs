@@ -19,14 +19,14 @@ namespace BraroNia.RealName.PlayTimePurchaseStrategy
         /// </summary>
         /// <param name="purchaseValue"></param>
         /// <returns></returns>
-        (bool, string, float) CanPurchase(float purchaseValue);
+        (bool canPurchase, string cannotPurchasReason, float max_price) CanPurchase(float purchaseValue);
         
       /// <summary>
       /// 在SDKPurchaseHandler侧，FinishOrder的时候，会调用消耗时长
       /// </summary>
       /// <param name="now"></param>
       /// <returns></returns>
-        (bool, string, long) CanPlay(DateTime now = default);
+        (bool yesOrNo, string reason, long remainedSeconds) CanPlay(DateTime now = default);
         
     }
 }

@@ -186,6 +186,9 @@ namespace BraroNia.RealName.Config
             realNameConfig.ChildrenPurchaseLimit.Add((0, 8, 0, 0, true));
             realNameConfig.ChildrenPurchaseLimit.Add((8, 16, 50, 200, true));
             realNameConfig.ChildrenPurchaseLimit.Add((16, 18, 100, 400, true));
+            realNameConfig.ChildrenPlayDayLimit.Add((0, 18, DayOfWeek.Friday, 20, 21, true));
+            realNameConfig.ChildrenPlayDayLimit.Add((0, 18, DayOfWeek.Saturday, 20, 21, true));
+            realNameConfig.ChildrenPlayDayLimit.Add((0, 18, DayOfWeek.Sunday, 20, 21, true));
             realNameConfig.VocationDays = new List<(DateTime, ushort)>()
             {
                 (new DateTime(2020, 1, 1), 1),
