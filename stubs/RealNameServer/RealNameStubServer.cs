@@ -151,7 +151,7 @@ namespace BraroNia.RealName.Server
                 }
             }
 
-            Console.WriteLine($"{rpc} {account} -> {err}");
+            Console.WriteLine($"{rpc} {(rpc == RpcEnum.RpcRequestBindingPersonalIdV1 ? "***" : account)} -> {err}");
             return reply.ToArray();
         }
 
