@@ -196,12 +196,7 @@ namespace BraroNia.RealName.Server
                 return Reply(reply, Err.RealNameIdCodePendding);
             }
 
-            Reply(reply, Err.Succ);
-            reply.WriteInt64(record.Birth);
-            reply.WriteUInt8(record.ChangesLeft);
-            reply.WriteUInt32(record.Hash);
-            reply.WriteString(record.HashString);
-            return Err.Succ;
+            return WriteRecord(reply, record);
         }
 
         private Err Query(NetPack reply, string account)
@@ -211,12 +206,19 @@ namespace BraroNia.RealName.Server
                 return Reply(reply, Err.NotFound);
             }
 
+            WriteRecord(reply, record);
+            reply.WriteBool(DateTime.Now < record.PendingUntil);
+            return Err.Succ;
+        }
+
+        // 应答：Int64 出生，UInt8 剩余修改次数，UInt32 哈希，String 哈希
+        private static Err WriteRecord(NetPack reply, Record record)
+        {
             Reply(reply, Err.Succ);
             reply.WriteInt64(record.Birth);
             reply.WriteUInt8(record.ChangesLeft);
             reply.WriteUInt32(record.Hash);
             reply.WriteString(record.HashString);
-            reply.WriteBool(DateTime.Now < record.PendingUntil);
             return Err.Succ;
         }
 

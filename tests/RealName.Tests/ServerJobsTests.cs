@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -30,6 +31,26 @@ namespace BraroNia.RealName.Tests
             }, input);
             RealNameSundry.NeedConfirmIdCardLocal = false;
             return server;
+        }
+
+        /// <summary>
+        /// 启动，并记录期间 GetRealNameEvent 的结果
+        /// </summary>
+        private static async Task<List<bool>> StartRecordingFetches()
+        {
+            var fetched = new List<bool>();
+            Action<bool> onFetch = fetched.Add;
+            EasyRealNameAgent.GetRealNameEvent += onFetch;
+            try
+            {
+                await EasyRealNameAgent.Start();
+            }
+            finally
+            {
+                EasyRealNameAgent.GetRealNameEvent -= onFetch;
+            }
+
+            return fetched;
         }
 
         private static string Device => CommonWrapper.Wrapper.ChannelName_DeviceId;
@@ -68,19 +89,7 @@ namespace BraroNia.RealName.Tests
                 await EasyRealNameAgent.Init();
                 await RealNameApi.Instance.SetRealNameInfo("张三", TestEnv.AdultId, Device);
                 EasyRealNameAgent.IsInit = false;
-                var fetched = new System.Collections.Generic.List<bool>();
-                Action<bool> onFetch = fetched.Add;
-                EasyRealNameAgent.GetRealNameEvent += onFetch;
-                try
-                {
-                    await EasyRealNameAgent.Start();
-                }
-                finally
-                {
-                    EasyRealNameAgent.GetRealNameEvent -= onFetch;
-                }
-
-                Assert.Equal(new[] { true }, fetched);
+                Assert.Equal(new[] { true }, await StartRecordingFetches());
                 Assert.Equal(PlayerType.Adult, EasyRealNameAgent.PlayerType);
                 Assert.Equal(DataFrom.BraroNiaServer, PlayerBirthNameData.Data.DataFrom);
             }
@@ -116,7 +125,7 @@ namespace BraroNia.RealName.Tests
         [Fact]
         public async Task PendingBinding_RaisesEnterPending_AndIsResolvedByALaterFetch()
         {
-            using (StartServer(c => c.PendingRequestInterval = 0, input: "1\n", pendingSeconds: 6))
+            using (StartServer(c => c.PendingRequestInterval = 0, input: "1\n", pendingSeconds: 8))
             {
                 var entered = 0;
                 Action onPending = () => entered++;
@@ -136,7 +145,7 @@ namespace BraroNia.RealName.Tests
                 Assert.Equal((false, "等待实名结果返回中"), await EasyRealNameAgent.VerifyRealNameInfo("张三", TestEnv.AdultId));
                 Assert.True(PlayerBirthNameData.IsPending);
 
-                await Task.Delay(2500);
+                await Task.Delay(4500);
                 EasyRealNameAgent.Update(1);
                 Assert.True(await TestEnv.WaitFor(() => !PlayerBirthNameData.IsPending));
                 Assert.Equal(PlayerType.Adult, EasyRealNameAgent.PlayerType);
@@ -169,9 +178,9 @@ namespace BraroNia.RealName.Tests
             {
                 RealNameSundry.Now = TestEnv.Friday2030;
                 Assert.True((await EasyRealNameAgent.VerifyRealNameInfo("李四", TestEnv.Child12Id)).Item1);
-                Assert.True(await TestEnv.WaitFor(() => RealNameApi.Instance.GetPlayedTime(Device).Result.Date > 0));
+                Assert.True(await TestEnv.WaitFor(async () => (await RealNameApi.Instance.GetPlayedTime(Device)).Date > 0));
                 EasyRealNameAgent.AddPurchase(30);
-                Assert.True(await TestEnv.WaitFor(() => RealNameApi.Instance.GetPlayedTime(Device).Result.PurchaseAmount == 30f));
+                Assert.True(await TestEnv.WaitFor(async () => (await RealNameApi.Instance.GetPlayedTime(Device)).PurchaseAmount == 30f));
 
                 PlayTimePurchaseData.Clear();
                 Assert.Equal(0f, PlayTimePurchaseData.GetMonthPay());
@@ -207,19 +216,7 @@ namespace BraroNia.RealName.Tests
                 c.DefaultRealNameSvr = $"127.0.0.1:{closedPort}";
             });
             RealNameSundry.NeedConfirmIdCardLocal = false;
-            var fetched = new System.Collections.Generic.List<bool>();
-            Action<bool> onFetch = fetched.Add;
-            EasyRealNameAgent.GetRealNameEvent += onFetch;
-            try
-            {
-                await EasyRealNameAgent.Start();
-            }
-            finally
-            {
-                EasyRealNameAgent.GetRealNameEvent -= onFetch;
-            }
-
-            Assert.Equal(new[] { false }, fetched);
+            Assert.Equal(new[] { false }, await StartRecordingFetches());
             Assert.Equal((false, "设置实名失败"), await EasyRealNameAgent.VerifyRealNameInfo("张三", TestEnv.AdultId));
             Assert.Equal(PlayerType.Visitor, EasyRealNameAgent.PlayerType);
 

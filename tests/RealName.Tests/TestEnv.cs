@@ -89,14 +89,21 @@ namespace BraroNia.RealName.Tests
         /// <summary>
         /// 等待后台（未 await 的）调用完成
         /// </summary>
-        public static async Task<bool> WaitFor(Func<bool> condition, int milliseconds = 5000)
+        public static Task<bool> WaitFor(Func<bool> condition) => WaitFor(() => Task.FromResult(condition()));
+
+        public static async Task<bool> WaitFor(Func<Task<bool>> condition)
         {
-            for (var waited = 0; waited < milliseconds && !condition(); waited += 50)
+            for (var waited = 0; waited < 5000; waited += 50)
             {
+                if (await condition())
+                {
+                    return true;
+                }
+
                 await Task.Delay(50);
             }
 
-            return condition();
+            return await condition();
         }
     }
 
