@@ -17,15 +17,15 @@ namespace BraroNia.Base
             Login,
         }
 
-        public int TimeoutMilliseconds = 5000;
+        private const int TimeoutMilliseconds = 5000;
 
         public string LoginIP { get; private set; }
 
         public int LoginPort { get; private set; }
 
-        public string BaseIP { get; private set; }
+        private string BaseIP { get; set; }
 
-        public int BasePort { get; private set; }
+        private int BasePort { get; set; }
 
         public void SetSvrData(ServerType type, (string ip, int port) address)
         {
