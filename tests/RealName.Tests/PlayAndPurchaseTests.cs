@@ -52,8 +52,10 @@ namespace BraroNia.RealName.Tests
             TestEnv.SetBirth(TestEnv.Child12Id);
             RealNameSundry.Now = TestEnv.Friday2030;
             PlayerBirthNameData.Data.PendingData = (true, 0, 0);
-            Assert.Equal((false, "当前实名中，请耐心等待实名结果后再进入游戏"), (EasyRealNameAgent.CanPlay().Item1, EasyRealNameAgent.CanPlay().Item2));
-            Assert.Equal((false, "当前实名中，请耐心等待实名结果后再进行充值"), (EasyRealNameAgent.CanPurchase(1).Item1, EasyRealNameAgent.CanPurchase(1).Item2));
+            var pendingPlay = EasyRealNameAgent.CanPlay();
+            Assert.Equal((false, "当前实名中，请耐心等待实名结果后再进入游戏"), (pendingPlay.Item1, pendingPlay.Item2));
+            var pendingPay = EasyRealNameAgent.CanPurchase(1);
+            Assert.Equal((false, "当前实名中，请耐心等待实名结果后再进行充值"), (pendingPay.Item1, pendingPay.Item2));
 
             TestEnv.Reset(c => c.IsOpenPlayTimeAddition = false);
             TestEnv.SetBirth(TestEnv.Child12Id);
@@ -63,7 +65,8 @@ namespace BraroNia.RealName.Tests
             TestEnv.Reset();
             TestEnv.SetBirth(TestEnv.AdultId);
             RealNameSundry.Now = new DateTime(2026, 12, 14, 10, 0, 0);
-            Assert.Equal((true, long.MaxValue), (EasyRealNameAgent.CanPlay().Item1, EasyRealNameAgent.CanPlay().Item3));
+            var adultPlay = EasyRealNameAgent.CanPlay();
+            Assert.Equal((true, long.MaxValue), (adultPlay.Item1, adultPlay.Item3));
             Assert.Equal((true, "可支付", float.MaxValue), EasyRealNameAgent.CanPurchase(100000));
         }
 
@@ -99,11 +102,13 @@ namespace BraroNia.RealName.Tests
             Assert.Equal((true, "可支付", 0f), EasyRealNameAgent.CanPurchase(50));
             Assert.Equal((PlayerType.Children, 1800L, 50f), EasyRealNameAgent.GetCurrectData());
             EasyRealNameAgent.AddPurchase(50);
-            Assert.Equal((false, "每月累计充值不得超过200元"), (EasyRealNameAgent.CanPurchase(1).Item1, EasyRealNameAgent.CanPurchase(1).Item2));
+            var capped = EasyRealNameAgent.CanPurchase(1);
+            Assert.Equal((false, "每月累计充值不得超过200元"), (capped.Item1, capped.Item2));
 
             TestEnv.Reset(c => c.CanChildrenPay = false);
             TestEnv.SetBirth(TestEnv.Child17Id);
-            Assert.Equal((false, "未成年人不可进行充值"), (EasyRealNameAgent.CanPurchase(1).Item1, EasyRealNameAgent.CanPurchase(1).Item2));
+            var noPay = EasyRealNameAgent.CanPurchase(1);
+            Assert.Equal((false, "未成年人不可进行充值"), (noPay.Item1, noPay.Item2));
         }
     }
 }

@@ -65,7 +65,8 @@ namespace BraroNia.RealName.Tests
                 Assert.Equal(Err.InvalidParam, (await api.SetRealNameInfo("", TestEnv.AdultId, "a1")).err);
                 var bound = await api.SetRealNameInfo("张三", TestEnv.AdultId, "a1");
                 Assert.Equal((Err.Succ, RealNameSundry.GetIDCardBirthUnix(TestEnv.AdultId).unix, (byte)RealNameStubServer.ChangeAllowance), (bound.err, bound.age, bound.modifyCount));
-                Assert.Equal((Err.NotFound, false), ((await api.GetRealNameInfo("a2")).err, (await api.GetRealNameInfo("a2")).personIdPending));
+                var missing = await api.GetRealNameInfo("a2");
+                Assert.Equal((Err.NotFound, false), (missing.err, missing.personIdPending));
                 Assert.Equal(Err.NotFound, (await api.SetRealNameInfoByAccountIdOrDeviceId("a2", "a3")).err);
                 var copied = await api.SetRealNameInfoByAccountIdOrDeviceId("a1", "a2");
                 Assert.Equal((Err.Succ, bound.age), (copied.err, copied.personId));
