@@ -12,7 +12,7 @@ namespace BraroNia.RealName.RealNameVerifyStrategy {
         public IdentifyType IdentifyType
         {
             get;
-        }
+        } = IdentifyType.BirthDay;
 
         public Task<(bool, string)> Identify(string name, string id)
         {

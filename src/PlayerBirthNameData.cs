@@ -479,7 +479,7 @@ namespace BraroNia.RealName.PlayerData {
                 foreach(PlayedTimeData item in data.PlayedTime) {
                     item.Alive = false;
                 }
-                for(int i = data.PlayedTime.Count - 1; i > 0; i--) {
+                for(int i = data.PlayedTime.Count - 1; i >= 0; i--) {
                     // 修正之前缓存的历史残留，如果一条数据没有时间持续变动则应该移除掉
                     if(data.PlayedTime[i].StartUnix == data.PlayedTime[i].EndUnix) {
                         data.PlayedTime.RemoveAt(i);

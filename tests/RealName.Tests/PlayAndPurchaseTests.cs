@@ -52,6 +52,9 @@ namespace BraroNia.RealName.Tests
             TestEnv.SetBirth(TestEnv.Child12Id);
             RealNameSundry.Now = TestEnv.Friday2030;
             PlayerBirthNameData.Data.PendingData = (true, 0, 0);
+            // 已加载的多语言表不能把实名中的原因换成其他提示
+            BraroNia.Localize.Localization.Instance.NetTable["realname/time_not_use_up"] = "可继续游玩";
+            BraroNia.Localize.Localization.Instance.NetTable["realname/children_cannot_purchase"] = "未成年人不可进行充值";
             var pendingPlay = EasyRealNameAgent.CanPlay();
             Assert.Equal((false, "当前实名中，请耐心等待实名结果后再进入游戏"), (pendingPlay.Item1, pendingPlay.Item2));
             var pendingPay = EasyRealNameAgent.CanPurchase(1);

@@ -224,6 +224,8 @@ namespace BraroNia.RealName.Tests
             TestEnv.Reset();
             await EasyRealNameAgent.Start();
             Assert.False(EasyRealNameAgent.IsInit);
+            await EasyRealNameAgent.Start(); // 初始化失败后再次启动，回调只订阅一次
+            Assert.Single(RealNameWrapper.OnAccountLoginSuccess.GetInvocationList());
         }
     }
 }

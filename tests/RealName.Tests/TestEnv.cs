@@ -72,6 +72,7 @@ namespace BraroNia.RealName.Tests
             EasyRealNameAgent.LastHeartTime = new DateTime(2000, 1, 1);
             EasyRealNameAgent.IsInit = false;
             EasyRealNameAgent.NeedCheckFakeTime = true;
+            BraroNia.Localize.Localization.Instance.NetTable.Clear();
             Console.SetIn(new StringReader(input));
             return config;
         }

@@ -407,7 +407,7 @@ namespace BraroNia.RealName
 
                     if (PlayerBirthNameData.IsPending)
                     {
-                        CommonUiUtil.ShowNewDialogWindow(ShowLoadingTransformParent, Localization.Instance.GetNetLocalization("cloudsave/tishi", "提示"), Localization.Instance.GetNetLocalization("cloudsave/confirm_child_info_content", "当前正在实名中，建议耐心等待实名结果，确定要重新实名吗？"), ("等待结果", async () =>
+                        CommonUiUtil.ShowNewDialogWindow(ShowLoadingTransformParent, Localization.Instance.GetNetLocalization("cloudsave/tishi", "提示"), Localization.Instance.GetNetLocalization("cloudsave/confirm_pending_content", "当前正在实名中，建议耐心等待实名结果，确定要重新实名吗？"), ("等待结果", async () =>
                         {
                             Action<Exception> action = exp =>
                             {
@@ -825,7 +825,7 @@ namespace BraroNia.RealName
                     {
                         LogHelper.Instance.LogError($"EnterPendingEvent Err {e}");
                     }
-                    result = (false, Localization.Instance.GetNetLocalization("realname/set_real_name_fail_third_party_err", "实名认证中"));
+                    result = (false, Localization.Instance.GetNetLocalization("realname/set_real_name_pending", "实名认证中"));
                 }
                 else
                 {
@@ -986,15 +986,24 @@ namespace BraroNia.RealName
                     {
                         LogHelper.Instance.LogError($"InitResultEvent Get Err:{e}");
                     }
+                    //初始化失败后会再次初始化，先移除再添加，避免重复订阅
+                    RealNameWrapper.OnAccountLoginSuccess -= OnAccountLoginSuccess;
                     RealNameWrapper.OnAccountLoginSuccess += OnAccountLoginSuccess;
+                    RealNameWrapper.OnDownloadSuccess -= OnDownloadSuccess;
                     RealNameWrapper.OnDownloadSuccess += OnDownloadSuccess;
 
+                    RealNameWrapper.OnChannelLoginSuccess -= OnChannelLogin;
                     RealNameWrapper.OnChannelLoginSuccess += OnChannelLogin;
+                    RealNameWrapper.OnFetchChannelRealNameDataSuccess -= OnFetchChannelRealNameDataSuccess;
                     RealNameWrapper.OnFetchChannelRealNameDataSuccess += OnFetchChannelRealNameDataSuccess;
+                    RealNameWrapper.OnChannelVisitorAddition -= OnChannelVisitorAddition;
                     RealNameWrapper.OnChannelVisitorAddition += OnChannelVisitorAddition;
+                    RealNameWrapper.OnChannelPlayedTime -= OnChannelPlayedTime;
                     RealNameWrapper.OnChannelPlayedTime += OnChannelPlayedTime;
 
+                    EnterPendingEvent -= SolveMaxPendingEvent;
                     EnterPendingEvent += SolveMaxPendingEvent;
+                    VerifyRealNameResultEvent -= AfterVerifyRealNameResultEvent;
                     VerifyRealNameResultEvent += AfterVerifyRealNameResultEvent;
 
                     //删除数据

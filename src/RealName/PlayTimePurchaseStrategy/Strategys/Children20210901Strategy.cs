@@ -35,7 +35,7 @@ namespace BraroNia.RealName.PlayTimePurchaseStrategy
             if (PlayerBirthNameData.IsPending && !RealNameConfig.Config.CanPendingPay)
             {
                 return (false,
-                    Singleton<Localization>.Instance.GetNetLocalization("realname/children_cannot_purchase", "当前实名中，请耐心等待实名结果后再进行充值"),
+                    Singleton<Localization>.Instance.GetNetLocalization("realname/pending_cannot_purchase", "当前实名中，请耐心等待实名结果后再进行充值"),
                     float.MaxValue);
             }
             else
@@ -122,7 +122,7 @@ namespace BraroNia.RealName.PlayTimePurchaseStrategy
                 {
                     result = (false,
 
-                        Singleton<Localization>.Instance.GetNetLocalization("realname/time_not_use_up", "当前实名中，请耐心等待实名结果后再进入游戏"),
+                        Singleton<Localization>.Instance.GetNetLocalization("realname/pending_cannot_play", "当前实名中，请耐心等待实名结果后再进入游戏"),
 
                         remain.remainedSeconds);
                 }
