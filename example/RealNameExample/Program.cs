@@ -57,8 +57,7 @@ namespace BraroNia.RealName.Example
 
                 switch (parts[0])
                 {
-                    case "verify" when parts.Length >= 3:
-                        var type = parts.Length > 3 ? Enum.Parse<IdentifyType>(parts[3], true) : IdentifyType.IdCard;
+                    case "verify" when parts.Length >= 3 && Enum.TryParse(parts.Length > 3 ? parts[3] : nameof(IdentifyType.IdCard), true, out IdentifyType type):
                         var verify = await EasyRealNameAgent.VerifyRealNameInfo(parts[1], parts[2], type);
                         Console.WriteLine($"实名：{verify.Item1} {verify.Item2}；玩家类型 {EasyRealNameAgent.PlayerType}");
                         break;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using BraroNia.Common;
 using BraroNia.RealName.PlayerData;
@@ -44,6 +45,28 @@ namespace BraroNia.RealName.Tests
         {
             TestEnv.Reset();
             Assert.Equal((false, message), await EasyRealNameAgent.VerifyRealNameInfo(name, id));
+            Assert.Equal(PlayerType.Visitor, EasyRealNameAgent.PlayerType);
+        }
+
+        [Fact]
+        public async Task Example_UnknownIdentifyType_IsAnsweredWithTheCommands()
+        {
+            TestEnv.Reset(input: "verify 张三 " + TestEnv.AdultId + " Pasport\nquit\n");
+            var stdout = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                await Example.Program.Main(new[] { "", TestEnv.Root, "example-test" });
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                CommonConfig.Config.GameName = "TestGame";
+                CommonConfig.Config.ChannelName = "Test";
+            }
+
+            Assert.Contains("\n命令：verify NAME ID [IdentifyType]", output.ToString());
             Assert.Equal(PlayerType.Visitor, EasyRealNameAgent.PlayerType);
         }
 
