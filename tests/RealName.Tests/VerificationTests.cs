@@ -62,8 +62,7 @@ namespace BraroNia.RealName.Tests
             finally
             {
                 Console.SetOut(stdout);
-                CommonConfig.Config.GameName = "TestGame";
-                CommonConfig.Config.ChannelName = "Test";
+                TestEnv.Init(); // 示例改过的游戏配置恢复为测试的
             }
 
             Assert.Contains("\n命令：verify NAME ID [IdentifyType]", output.ToString());
