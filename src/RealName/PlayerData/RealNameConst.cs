@@ -17,27 +17,27 @@ namespace BraroNia.RealName.PlayerData {
         /// 按 day 天的间隔将游玩记录分组
         /// </summary>
         public static List<List<PlayedTimeData>> Throttle(this List<PlayedTimeData> dateTimes, int day) {
-            List<List<PlayedTimeData>> MutableChannel = new List<List<PlayedTimeData>>();
-            List<PlayedTimeData> channel = new List<PlayedTimeData>();
+            List<List<PlayedTimeData>> groups = new List<List<PlayedTimeData>>();
+            List<PlayedTimeData> group = new List<PlayedTimeData>();
             foreach(PlayedTimeData date in dateTimes) {
-                if(channel.Count == 0) {
-                    channel.Add(date);
+                if(group.Count == 0) {
+                    group.Add(date);
                     continue;
                 }
 
-                // 时间是否在 day 天之内，在则添加到 channel 否则另存入 MutableChannel
-                if (date.StartUnix - channel.First().StartUnix > day * 24 * 60 * 60) {
-                    MutableChannel.Add(new List<PlayedTimeData>(channel));
-                    channel.Clear();
-                    channel.Add(date);
+                // 时间是否在 day 天之内，在则添加到 group 否则另存入 groups
+                if (date.StartUnix - group.First().StartUnix > day * 24 * 60 * 60) {
+                    groups.Add(new List<PlayedTimeData>(group));
+                    group.Clear();
+                    group.Add(date);
                 } else {
-                    channel.Add(date);
+                    group.Add(date);
                 }
             }
-            if (channel.Count > 0) {
-                MutableChannel.Add(new List<PlayedTimeData>(channel));
+            if (group.Count > 0) {
+                groups.Add(new List<PlayedTimeData>(group));
             }
-            return MutableChannel;
+            return groups;
         }
     }
 

@@ -915,11 +915,11 @@ namespace BraroNia.RealName
                 {
                     var initLoginResult = true;
                     LogHelper.Instance.Log("RealNameAgent init  start");
-                    var strs = IPUtil.ParseToIP_Port(RealNameConfig.Config.DefaultRealNameSvr);
-                    var (ip, port) = strs;
+                    var realNameSvr = IPUtil.ParseToIP_Port(RealNameConfig.Config.DefaultRealNameSvr);
+                    var (ip, port) = realNameSvr;
                     if (ip != null || port != 0)
                     {
-                        BaseApi.Instance.SetSvrData(BaseApi.ServerType.Base, strs);
+                        BaseApi.Instance.SetSvrData(BaseApi.ServerType.Base, realNameSvr);
                         EasyRealNameAgent.IsInit = true;
                     }
                     else

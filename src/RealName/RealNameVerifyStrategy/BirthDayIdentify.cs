@@ -16,7 +16,7 @@ namespace BraroNia.RealName.RealNameVerifyStrategy {
 
         public Task<(bool, string)> Identify(string name, string id)
         {
-            var r = (false, Singleton<Localization>.Instance.GetNetLocalization("realname/verify_fail_birth", "设置实名失败:请输入有效的出生日期"));
+            var failResult = (false, Singleton<Localization>.Instance.GetNetLocalization("realname/verify_fail_birth", "设置实名失败:请输入有效的出生日期"));
             var ids = id.Split('/');
             DateTime time;
             if (ids.Length == 3)
@@ -26,10 +26,10 @@ namespace BraroNia.RealName.RealNameVerifyStrategy {
                     time = new DateTime(int.Parse(ids[0]), int.Parse(ids[1]), int.Parse(ids[2]));
                     Singleton<LogHelper>.Instance.Log(
                         $"{nameof(BirthDayIdentify)} {name} {id} result: {time.ToString(TimeUtil.EnCultureInfo)} ");
-                    var springFestival = ( RealNameSundry.Now - time).TotalSeconds<0;
-                    if (springFestival)
+                    var bornInFuture = ( RealNameSundry.Now - time).TotalSeconds<0;
+                    if (bornInFuture)
                     {
-                        return Task.Run(() => r);
+                        return Task.Run(() => failResult);
                     }
 
                     PlayerBirthNameData.Data.Name = name;
@@ -48,7 +48,7 @@ namespace BraroNia.RealName.RealNameVerifyStrategy {
                 }
             }
 
-            return Task.Run(() => r);
+            return Task.Run(() => failResult);
         }
     }
 }

@@ -83,9 +83,9 @@ namespace BraroNia.RealName.Sundry
         {
             var now = Now;
 
-            bool y = now.Month > birth.Month || now.Month == birth.Month && now.Day >= birth.Day;
+            bool birthdayPassed = now.Month > birth.Month || now.Month == birth.Month && now.Day >= birth.Day;
 
-            return Math.Max(0, now.Year - birth.Year - (y ? 0 : 1));
+            return Math.Max(0, now.Year - birth.Year - (birthdayPassed ? 0 : 1));
         }
 
         //当前是否节假日
