@@ -801,7 +801,7 @@ namespace BraroNia.RealName
                     result = (false, Localization.Instance.GetNetLocalization("realname/set_real_name_fail_Change_times_max", "设置实名失败:更改次数已达上限"));
                     if (!PlayerBirthNameData.IsVerified)
                     {
-                        var getRealNameResult = await GetRealNameInfo(expCallback, false);
+                        await GetRealNameInfo(expCallback, false);
                     }
 
                     RealNameUiUtil.HideRealNameWindow();
@@ -1040,7 +1040,7 @@ namespace BraroNia.RealName
                     {
                         //如果非成年才检查和获取实名信息
                         var oldData = PlayerBirthNameData.Data.Clone() as PlayerBirthNameData;
-                        var getRealNameResult = await GetRealNameInfo(exp => { StartLogic = true; }, false);
+                        await GetRealNameInfo(exp => { StartLogic = true; }, false);
                         if(oldData != null && oldData.GetIsVerified() && oldData.BirthUnix < PlayerBirthNameData.Data.BirthUnix)
                         {
                             oldData.CopyTo(PlayerBirthNameData.Data);

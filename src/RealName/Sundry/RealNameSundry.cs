@@ -165,8 +165,7 @@ namespace BraroNia.RealName.Sundry
         {
             failReason = "";
             //判断前17位
-            var parsed = long.TryParse(Id.Remove(17), out long n);
-            if (!(parsed && !(n < Math.Pow(10, 16))) || !long.TryParse(Id.Replace('x', '0').Replace('X', '0'), out n))
+            if (!long.TryParse(Id.Remove(17), out long n) || n < Math.Pow(10, 16) || !long.TryParse(Id.Replace('x', '0').Replace('X', '0'), out n))
             {
                 Singleton<LogHelper>.Instance.Log("[实名认证][18位身份证格式校验]不足17位或者含有非数字符号");
                 failReason = "身份证格式错误";
@@ -212,8 +211,7 @@ namespace BraroNia.RealName.Sundry
         public static bool CheckIDCard15(string Id, out string failReason)
         {
             failReason = "";
-            var parsed = long.TryParse(Id, out long n);
-            if (!parsed || n < Math.Pow(10, 14))
+            if (!long.TryParse(Id, out long n) || n < Math.Pow(10, 14))
             {
 
                 Singleton<LogHelper>.Instance.Log("[实名认证][15位身份证格式校验]非全数字或者位数不足");
