@@ -218,7 +218,7 @@ namespace BraroNia.RealName.Tests
             });
             RealNameSundry.NeedConfirmIdCardLocal = false;
             Assert.Equal(new[] { false }, await StartRecordingFetches());
-            Assert.Equal((false, "设置实名失败"), await EasyRealNameAgent.VerifyRealNameInfo("张三", TestEnv.AdultId));
+            Assert.Equal((false, "无法连接到服务器，请稍后重试"), await EasyRealNameAgent.VerifyRealNameInfo("张三", TestEnv.AdultId));
             Assert.Equal(PlayerType.Visitor, EasyRealNameAgent.PlayerType);
 
             TestEnv.Reset();

@@ -43,7 +43,7 @@ namespace BraroNia.RealName.RealNameVerifyStrategy
             }
 
             (bool, string) result = (false, null);
-            result = await EasyRealNameAgent.SetBraroNiaRealNameInfo(name, id, RealNameSundry.AccountId.Item2, PlayerBirthNameData.Data);
+            result = await EasyRealNameAgent.SetBraroNiaRealNameInfo(name, id, RealNameSundry.AccountId.Item2, PlayerBirthNameData.Data, expCallback: e => expResult = (false, expFunc(e)));
 
             return expResult.Item1 || expResult.Item2 != null ? expResult : result;
         }
